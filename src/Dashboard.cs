@@ -419,7 +419,6 @@ namespace Dravevel.Radio.Agent
             // 
             this.txtTandemFreq.Location = new System.Drawing.Point(15, 25);
             this.txtTandemFreq.Name = "txtTandemFreq";
-            this.txtTandemFreq.PlaceholderText = "Local Frequency (MHz)";
             this.txtTandemFreq.Size = new System.Drawing.Size(150, 23);
             this.txtTandemFreq.TabIndex = 0;
             // 

@@ -119,7 +119,7 @@ public sealed class SignalDetector
 
         // Highest reachable value is 0.90, so the 0.99 ceiling only matters if the table above
         // changes.
-        return Math.Clamp(baseConfidence, 0.0, 0.99);
+        return Math.Max(0.0, Math.Min(baseConfidence, 0.99));
     }
 
     /// <summary>
