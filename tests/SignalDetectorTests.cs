@@ -39,4 +39,12 @@ public class SignalDetectorTests
         Assert.True(keyed.SignalDetected);
         Assert.True(keyed.Confidence > 0.5);
     }
+
+    [Fact]
+    public void WindowShorterThanEightSamplesUsesTheSamplesThereAre()
+    {
+        var result = _detector.Analyze(new IQWindow { I = new[] { 3f, 4f, 0f }, Q = new[] { 4f, 3f, 0f } }, 2048000, 3.0);
+        Assert.Equal(0.0, result.SnrDb, 6);
+        Assert.False(result.SignalDetected);
+    }
 }

@@ -62,9 +62,8 @@ public sealed class SignalDetector
         Array.Copy(magnitudesSquared, sortedPowers, n);
         Array.Sort(sortedPowers); // ascending
 
-        // Uses at least 8 samples; a window shorter than 8 samples would read past the sorted
-        // array.
-        int noiseSampleCount = Math.Max(8, n / 5);
+        // Uses at least 8 samples, or the whole window when it is shorter than that.
+        int noiseSampleCount = Math.Min(n, Math.Max(8, n / 5));
         double noiseSum = 0.0;
         for (int i = 0; i < noiseSampleCount; i++)
         {

@@ -18,6 +18,11 @@ public sealed class SpectrumScanner : ISpectrumScanner
     /// </summary>
     private volatile bool _isRunning;
 
+    /// <summary>
+    /// Set by StopAsync; the running loop reads it before each step.
+    /// </summary>
+    private volatile bool _stopRequested;
+
     public SpectrumScanner(
         ISdrHardwareEngine hardware,
         SignalDetector signalDetector,
@@ -40,6 +45,7 @@ public sealed class SpectrumScanner : ISpectrumScanner
             throw new InvalidOperationException("SpectrumScanner is already running.");
 
         _isRunning = true;
+        _stopRequested = false;
 
         try
         {
@@ -62,6 +68,7 @@ public sealed class SpectrumScanner : ISpectrumScanner
                 foreach (long frequencyHz in profile.EnumerateFrequencies())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
+                    if (_stopRequested) break;
 
                     // The heartbeat is sent before tuning, so the hub sees the frequency about to
                     // be measured.
@@ -124,7 +131,7 @@ public sealed class SpectrumScanner : ISpectrumScanner
                     }
                 }
             }
-            while (profile.LoopContinuously && !cancellationToken.IsCancellationRequested);
+            while (profile.LoopContinuously && !cancellationToken.IsCancellationRequested && !_stopRequested);
         }
         catch (OperationCanceledException)
         {
@@ -144,9 +151,8 @@ public sealed class SpectrumScanner : ISpectrumScanner
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
-        // Only clears the flag; the running loop never reads it, so a scan really stops only
-        // through its cancellation token.
-        _isRunning = false;
+        // The running loop ends at its next step; IsRunning turns false when RunAsync returns.
+        _stopRequested = true;
         return Task.CompletedTask;
     }
 }
