@@ -1,24 +1,95 @@
+using Dravevel.Radio.Agent.AudioPipeline;
+using Dravevel.Radio.Agent.Models;
+using Microsoft.AspNetCore.SignalR.Client;
 using System.Windows.Forms;
 using Xunit;
 
 namespace Dravevel.Radio.Agent.Tests;
 
-public class DashboardTests
+public class DashboardTests : IDisposable
 {
-    private static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true)[0];
+    private readonly Dashboard _dashboard = new();
+
+    public DashboardTests() => _dashboard.Show();
+
+    public void Dispose()
+    {
+        _dashboard.Dispose();
+        File.Delete(NodeConfig.ConfigPath);
+    }
+
+    private T Find<T>(string name) where T : Control => (T)_dashboard.Controls.Find(name, true)[0];
+
+    private string LogText => Find<RichTextBox>("rtbLogs").Text;
+
+    private static void PumpUntil(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static AgentHubClient UnreachableHub(out HubConnection connection)
+    {
+        connection = new HubConnectionBuilder().WithUrl("http://127.0.0.1:9/hub").Build();
+        return new AgentHubClient(connection);
+    }
+
+    [Fact]
+    public void WindowOpensWithTheSavedAddressAndTheLogo()
+    {
+        new NodeConfig { StreetAddress = "1 Test Street" }.Save();
+        using var dashboard = new Dashboard();
+        dashboard.Show();
+        Assert.Equal("1 Test Street", dashboard.Controls.Find("txtAddress", true)[0].Text);
+        Assert.EndsWith("thrallradio_logo_transparent.png", ((PictureBox)dashboard.Controls.Find("pictureBoxEarth", true)[0]).ImageLocation);
+    }
 
     [Fact]
     public void TandemTuneLogsTheFrequencyOrWarnsWhenEmpty()
     {
-        using var dashboard = new Dashboard();
-        dashboard.Show();
-        var log = Find<RichTextBox>(dashboard, "rtbLogs");
+        Find<Button>("btnTandemTune").PerformClick();
+        Assert.Contains("Please enter a target frequency", LogText);
 
-        Find<Button>(dashboard, "btnTandemTune").PerformClick();
-        Assert.Contains("Please enter a target frequency", log.Text);
+        Find<TextBox>("txtTandemFreq").Text = "146.52";
+        Find<Button>("btnTandemTune").PerformClick();
+        Assert.Contains("secondary tuner lock onto 146.52 MHz", LogText);
+    }
 
-        Find<TextBox>(dashboard, "txtTandemFreq").Text = "146.52";
-        Find<Button>(dashboard, "btnTandemTune").PerformClick();
-        Assert.Contains("secondary tuner lock onto 146.52 MHz", log.Text);
+    [Fact]
+    public async Task StopHaltsTheStreamAndPauseMutesTheHubUntilPressedAgain()
+    {
+        using var streamer = new RtlSdrStreamer();
+        var hub = UnreachableHub(out _);
+        Program.Wire(_dashboard, streamer, hub);
+        bool stopped = false;
+        streamer.OnStreamStopped += () => stopped = true;
+
+        streamer.Start(SdrHardwareEngine.EnumerateLocalDevices()[0]);
+        Find<Button>("btnStop").PerformClick();
+        PumpUntil(() => stopped);
+        Assert.True(stopped);
+        Assert.Contains("SDR stream stopped.", LogText);
+
+        Find<Button>("btnPause").PerformClick();
+        await hub.StreamAudioChunkAsync(new byte[8]); // muted: nothing is sent
+        await hub.PublishScanHeartbeatAsync("Scanning", "test", 1, CancellationToken.None);
+
+        Find<Button>("btnPause").PerformClick();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => hub.StreamAudioChunkAsync(new byte[8]));
+    }
+
+    [Fact]
+    public async Task UnreachableHubShowsOffline()
+    {
+        var hub = UnreachableHub(out var connection);
+        var connecting = Program.ConnectAsync(connection, hub, _dashboard, "00000001");
+        PumpUntil(() => connecting.IsCompleted);
+        await connecting;
+        Assert.Equal("SignalR Hub: Offline", Find<Label>("lblStatus").Text);
+        Assert.Contains("CORE hub unreachable", LogText);
     }
 }
