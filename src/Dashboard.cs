@@ -110,10 +110,11 @@ namespace Dravevel.Radio.Agent
             try
             {
                 AppendLog($"Querying Google Maps Geocoding API...", Color.Cyan);
-                string apiKey = "YOUR_GOOGLE_MAPS_API_KEY";
+                string apiKey = Environment.GetEnvironmentVariable("GOOGLE_MAPS_API_KEY") ?? "YOUR_GOOGLE_MAPS_API_KEY";
+                string geocodingUrl = Environment.GetEnvironmentVariable("GEOCODING_API_URL") ?? "https://maps.googleapis.com/maps/api/geocode/json";
                 // Escaping keeps spaces, commas and '#' in an address from breaking the query
                 // string.
-                string url = $"https://maps.googleapis.com/maps/api/geocode/json?address={Uri.EscapeDataString(address)}&key={apiKey}";
+                string url = $"{geocodingUrl}?address={Uri.EscapeDataString(address)}&key={apiKey}";
                 using HttpClient client = new();
                 string response = await client.GetStringAsync(url);
                 using JsonDocument doc = JsonDocument.Parse(response);

@@ -32,6 +32,26 @@ public class DashboardTests : IDisposable
         }
     }
 
+    // Clicks, pumps until done, and closes any message box; returns the last box's caption.
+    private string? ClickClosingDialogs(string button, Func<bool> done)
+    {
+        string? caption = null;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f is not Dashboard).ToList())
+            {
+                caption = form.Text;
+                form.Close();
+            }
+        };
+        timer.Start();
+        Find<Button>(button).PerformClick();
+        PumpUntil(() => done() && Application.OpenForms.Count == 1);
+        return caption;
+    }
+
     private static AgentHubClient UnreachableHub(out HubConnection connection)
     {
         connection = new HubConnectionBuilder().WithUrl("http://127.0.0.1:9/hub").Build();
@@ -91,5 +111,44 @@ public class DashboardTests : IDisposable
         await connecting;
         Assert.Equal("SignalR Hub: Offline", Find<Label>("lblStatus").Text);
         Assert.Contains("CORE hub unreachable", LogText);
+    }
+
+    [Fact]
+    public void SaveGeocodesTheAddressOrWarns()
+    {
+        var save = Find<Button>("btnUpdateLoc");
+        Assert.Equal("Warning", ClickClosingDialogs("btnUpdateLoc", () => save.Enabled));
+
+        using var found = new JsonServer("{\"status\":\"OK\",\"results\":[{\"geometry\":{\"location\":{\"lat\":50.8,\"lng\":-1.09}}}]}");
+        Environment.SetEnvironmentVariable("GEOCODING_API_URL", found.Url + "geocode/json");
+        Find<TextBox>("txtAddress").Text = "1 Harbour Road, Portsmouth";
+        Assert.Equal("Success", ClickClosingDialogs("btnUpdateLoc", () => save.Enabled && LogText.Contains("mapped")));
+        var saved = NodeConfig.Load();
+        Assert.Equal((50.8, -1.09, "1 Harbour Road, Portsmouth"), (saved.Latitude, saved.Longitude, saved.StreetAddress));
+        Assert.Contains("address=1%20Harbour%20Road%2C%20Portsmouth&key=", Assert.Single(found.Requests));
+
+        using var unknown = new JsonServer("{\"status\":\"ZERO_RESULTS\",\"results\":[]}");
+        Environment.SetEnvironmentVariable("GEOCODING_API_URL", unknown.Url + "geocode/json");
+        Assert.Equal("Error", ClickClosingDialogs("btnUpdateLoc", () => save.Enabled && LogText.Contains("Geocoding failed")));
+        Assert.Contains("Status: ZERO_RESULTS", LogText);
+        Environment.SetEnvironmentVariable("GEOCODING_API_URL", null);
+    }
+
+    [Fact]
+    public void InstallUsbSoftwareLaunchesZadigOrSaysItIsMissing()
+    {
+        string zadig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zadig-2.9.exe");
+        Assert.Null(ClickClosingDialogs("btnZadig", () => true));
+        Assert.Contains("Launching Zadig", LogText);
+
+        File.Move(zadig, zadig + ".away");
+        try
+        {
+            Assert.Equal("Missing Dependency", ClickClosingDialogs("btnZadig", () => true));
+        }
+        finally
+        {
+            File.Move(zadig + ".away", zadig);
+        }
     }
 }

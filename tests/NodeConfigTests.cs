@@ -16,4 +16,25 @@ public class NodeConfigTests : IDisposable
         Assert.Equal(-0.12, loaded.Longitude);
         Assert.Equal("1 Test Street", loaded.StreetAddress);
     }
+
+    [Fact]
+    public async Task IpFallbackFillsMissingCoordinatesAndLeavesSavedOnesAlone()
+    {
+        using var server = new JsonServer("{\"status\":\"success\",\"lat\":52.2,\"lon\":0.12}");
+        Environment.SetEnvironmentVariable("IP_GEOLOCATION_URL", server.Url + "json/");
+        try
+        {
+            await NodeConfig.FetchIpGeolocationFallbackAsync();
+            Assert.Equal((52.2, 0.12), (NodeConfig.Load().Latitude, NodeConfig.Load().Longitude));
+
+            new NodeConfig { Latitude = 10, Longitude = 20 }.Save();
+            await NodeConfig.FetchIpGeolocationFallbackAsync();
+            Assert.Equal((10.0, 20.0), (NodeConfig.Load().Latitude, NodeConfig.Load().Longitude));
+            Assert.Single(server.Requests);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("IP_GEOLOCATION_URL", null);
+        }
+    }
 }

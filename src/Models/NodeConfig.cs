@@ -48,7 +48,7 @@ public class NodeConfig
                 using var client = new System.Net.Http.HttpClient();
                 // Plain HTTP request; any network or parse failure leaves the saved config
                 // unchanged.
-                var response = await client.GetStringAsync("http://ip-api.com/json/");
+                var response = await client.GetStringAsync(Environment.GetEnvironmentVariable("IP_GEOLOCATION_URL") ?? "http://ip-api.com/json/");
                 using var doc = JsonDocument.Parse(response);
                 var root = doc.RootElement;
                 
