@@ -17,6 +17,12 @@ public class NodeConfigTests : IDisposable
         Assert.Equal("1 Test Street", loaded.StreetAddress);
     }
 
+    private static (double, double) SavedCoordinates()
+    {
+        var config = NodeConfig.Load();
+        return (config.Latitude, config.Longitude);
+    }
+
     [Fact]
     public async Task IpFallbackFillsMissingCoordinatesAndLeavesSavedOnesAlone()
     {
@@ -25,11 +31,11 @@ public class NodeConfigTests : IDisposable
         try
         {
             await NodeConfig.FetchIpGeolocationFallbackAsync();
-            Assert.Equal((52.2, 0.12), (NodeConfig.Load().Latitude, NodeConfig.Load().Longitude));
+            Assert.Equal((52.2, 0.12), SavedCoordinates());
 
             new NodeConfig { Latitude = 10, Longitude = 20 }.Save();
             await NodeConfig.FetchIpGeolocationFallbackAsync();
-            Assert.Equal((10.0, 20.0), (NodeConfig.Load().Latitude, NodeConfig.Load().Longitude));
+            Assert.Equal((10.0, 20.0), SavedCoordinates());
             Assert.Single(server.Requests);
         }
         finally
