@@ -193,6 +193,14 @@ namespace Dravevel.Radio.Agent
             if (dev != IntPtr.Zero) rtlsdr_set_sample_rate(dev, rate);
         }
 
+        public static void SetGainRaw(IntPtr dev, int tenthsDb)
+        {
+            if (dev == IntPtr.Zero) return;
+            // Manual mode first: in automatic mode the tuner ignores the value.
+            rtlsdr_set_tuner_gain_mode(dev, 1);
+            rtlsdr_set_tuner_gain(dev, tenthsDb);
+        }
+
         public static byte[] ReadSyncRaw(IntPtr dev, int lengthToRead)
         {
             // A zero handle returns an empty array without touching native code.

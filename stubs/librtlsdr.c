@@ -5,7 +5,8 @@
  *   RTLSDR_STUB_TX_MODE   FM (5 kHz deviation, the default) or AM (full depth)
  *   RTLSDR_STUB_TX_AUDIO  a 16 kHz 16-bit mono WAV played in a loop; without it a 1 kHz tone
  * heard only while tuned within half the sample rate of it, mixed to its offset, always under
- * a few LSB of receiver noise. RTLSDR_STUB_DEVICES sets how many dongles there are (default 1).
+ * a few LSB of receiver noise. The tuner gain is kept and read back, not applied to the samples.
+ * RTLSDR_STUB_DEVICES sets how many dongles there are (default 1).
  * Samples are unsigned 8-bit I/Q pairs; read_async is paced in real time.
  */
 #include <math.h>
@@ -22,7 +23,7 @@ typedef struct rtlsdr_dev { volatile int cancel; } rtlsdr_dev_t;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static uint32_t center_freq = 100000000, sample_rate = 2048000;
 static double tx_hz, carrier_phase, clock_s;
-static int tx_am, loaded;
+static int tx_am, loaded, tuner_gain;
 static int16_t *audio;
 static size_t audio_len;
 static uint64_t noise_state = 88172645463325252ULL;
@@ -135,7 +136,8 @@ int rtlsdr_set_sample_rate(rtlsdr_dev_t *dev, uint32_t rate) { if (rate) sample_
 uint32_t rtlsdr_get_sample_rate(rtlsdr_dev_t *dev) { return sample_rate; }
 int rtlsdr_set_agc_mode(rtlsdr_dev_t *dev, int on) { return 0; }
 int rtlsdr_set_tuner_gain_mode(rtlsdr_dev_t *dev, int manual) { return 0; }
-int rtlsdr_set_tuner_gain(rtlsdr_dev_t *dev, int gain) { return 0; }
+int rtlsdr_set_tuner_gain(rtlsdr_dev_t *dev, int gain) { tuner_gain = gain; return 0; }
+int rtlsdr_get_tuner_gain(rtlsdr_dev_t *dev) { return tuner_gain; }
 int rtlsdr_set_freq_correction(rtlsdr_dev_t *dev, int ppm) { return 0; }
 
 int rtlsdr_read_sync(rtlsdr_dev_t *dev, void *buf, int len, int *n_read)

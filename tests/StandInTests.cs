@@ -2,6 +2,7 @@ using Dravevel.Radio.Agent.AudioPipeline;
 using Dravevel.Radio.Agent.Scanning;
 using Microsoft.Extensions.Logging.Abstractions;
 using NAudio.Wave;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace Dravevel.Radio.Agent.Tests;
@@ -113,6 +114,9 @@ public class StandInTests
         Assert.True(rest < 0.1, $"rest {rest}");
     }
 
+    [DllImport("librtlsdr.dll", CallingConvention = CallingConvention.Cdecl)]
+    private static extern int rtlsdr_get_tuner_gain(IntPtr dev);
+
     private sealed class RecordingHub : IAgentHubClient
     {
         public readonly List<long> Heartbeats = new();
@@ -141,7 +145,7 @@ public class StandInTests
     private static ScanProfile Band(bool loop) => new()
     {
         Name = "test", StartFrequencyHz = TxHz - 2000000, EndFrequencyHz = TxHz + 2000000, StepHz = 1000000,
-        SampleRate = 1024000, DwellMs = 20, DetectionThresholdDb = 15.0, LoopContinuously = loop
+        SampleRate = 1024000, DwellMs = 20, GainTenthsDb = 280, DetectionThresholdDb = 15.0, LoopContinuously = loop
     };
 
     [Fact]
@@ -150,6 +154,9 @@ public class StandInTests
         var (scanner, hub, adapter) = Scanner();
         await scanner.RunAsync(Band(false), CancellationToken.None);
         adapter.Close();
+        var dev = SdrHardwareEngine.OpenDeviceRaw(0); // the stand-in's dongles share one tuner
+        Assert.Equal(280, rtlsdr_get_tuner_gain(dev));
+        SdrHardwareEngine.CloseDeviceRaw(dev);
 
         Assert.Equal(new long[] { 99000000, 100000000, 101000000, 102000000, 103000000 }, hub.Heartbeats);
         var detection = Assert.Single(hub.Events);

@@ -25,14 +25,16 @@ public class SdrScannerAdapter : ISdrHardwareEngine
     {
         if (_dev == IntPtr.Zero)
         {
-            // Opened once and reused; later ConfigureAsync calls only change the sample rate on
-            // the already-open handle.
+            // Opened once and reused; later ConfigureAsync calls only change the sample rate and
+            // gain on the already-open handle.
             _dev = SdrHardwareEngine.OpenDeviceRaw(_dongle.Index);
             if (_dev == IntPtr.Zero)
                 throw new Exception("Failed to open SDR for scanning");
         }
 
         SdrHardwareEngine.SetSampleRateRaw(_dev, (uint)sampleRate);
+        // A profile without a gain (0) leaves the dongle's gain as it is.
+        if (gainTenthsDb != 0) SdrHardwareEngine.SetGainRaw(_dev, gainTenthsDb);
         return Task.CompletedTask;
     }
 
