@@ -84,6 +84,12 @@ public class StandInTests
         Assert.True(rest < 0.05, $"rest {rest}");
         using (var wav = new WaveFileReader(path)) Assert.True(wav.TotalTime > TimeSpan.FromSeconds(0.5));
         File.Delete(path);
+        for (int k = 0; k < 200; k++) // stopped while the stream writes to it
+        {
+            streamer.StartRecording();
+            Thread.Sleep(k % 7);
+            File.Delete(streamer.StopRecording()!);
+        }
 
         streamer.SetFrequency(TxHz + 5000000);
         Thread.Sleep(300);
@@ -97,15 +103,18 @@ public class StandInTests
     }
 
     [Fact]
-    public void AmStreamGivesToneChunks()
+    public void AmStreamGivesToneChunksAndDisposeWaitsForTheStreamToEnd()
     {
         var chunks = new List<byte[]>();
+        var stopped = new ManualResetEventSlim();
         using var streamer = new RtlSdrStreamer();
         streamer.OnAudioDataAvailable += chunk => { lock (chunks) chunks.Add(chunk); };
+        streamer.OnStreamStopped += stopped.Set;
         streamer.Start(Transmitter("AM", 0));
         streamer.SetFrequency(TxHz);
         Thread.Sleep(800);
-        streamer.Stop();
+        streamer.Dispose();
+        Assert.True(stopped.IsSet);
 
         byte[] last;
         lock (chunks) last = chunks.Last();

@@ -65,6 +65,8 @@ public class RtlSdrStreamer : IDisposable
     public bool IsRecording => _waveWriter != null;
     private WaveFileWriter? _waveWriter;
     private string _currentRecordingPath = "";
+    // Held while the read callback writes a sample and while StopRecording closes the writer.
+    private readonly object _recordingLock = new object();
 
     public RtlSdrStreamer()
     {
@@ -140,10 +142,16 @@ public class RtlSdrStreamer : IDisposable
                 Console.WriteLine("[Whisper] Downloading GGML Base Model...");
                 using var hc = new HttpClient();
                 using var modelStream = await new WhisperGgmlDownloader(hc).GetGgmlModelAsync(GgmlType.Base);
-                using var fileWriter = File.OpenWrite(modelPath);
-                await modelStream.CopyToAsync(fileWriter);
+                // Written under another name and renamed once complete, so a failed download leaves
+                // no file that a later start takes for the model.
+                using (var fileWriter = File.OpenWrite(modelPath + ".part"))
+                    await modelStream.CopyToAsync(fileWriter);
+                File.Move(modelPath + ".part", modelPath);
             }
             
+            // A stream stopped before the last init finished left its engine undisposed.
+            _whisperProcessor?.Dispose();
+            _whisperFactory?.Dispose();
             _whisperFactory = WhisperFactory.FromPath(modelPath);
             _whisperProcessor = _whisperFactory.CreateBuilder()
                 .WithLanguage("en")
@@ -168,8 +176,8 @@ public class RtlSdrStreamer : IDisposable
             // Only signals the native loop; the device is closed later by the read thread's
             // Cleanup.
             SdrHardwareEngine.StopAsyncStream(_dev);
-            if (IsRecording) StopRecording();
         }
+        if (IsRecording) StopRecording();
     }
 
     public void StartRecording()
@@ -185,10 +193,13 @@ public class RtlSdrStreamer : IDisposable
 
     public string? StopRecording()
     {
-        if (_waveWriter == null) return null;
-        _waveWriter.Flush();
-        _waveWriter.Dispose();
-        _waveWriter = null;
+        lock (_recordingLock)
+        {
+            if (_waveWriter == null) return null;
+            _waveWriter.Flush();
+            _waveWriter.Dispose();
+            _waveWriter = null;
+        }
         Console.WriteLine("[Archiver] Closed baseband recording: " + _currentRecordingPath);
         return _currentRecordingPath;
     }
@@ -216,7 +227,8 @@ public class RtlSdrStreamer : IDisposable
     // Receives raw 2-channel byte pairs from hardware thread
     private void AsyncReadCallback(IntPtr buf, uint len, IntPtr ctx)
     {
-        // Runs on the native read thread; nothing here is locked against calls from other threads.
+        // Runs on the native read thread; only the WAV writer is locked against calls from other
+        // threads.
         if (!_isStreaming) return;
 
         byte[] data = new byte[len];
@@ -287,6 +299,7 @@ public class RtlSdrStreamer : IDisposable
                     }
                     
                     // ARCHIVER
+                    lock (_recordingLock)
                     if (_waveWriter != null)
                     {
                          float[] single = new float[] { audioSample };
@@ -350,11 +363,12 @@ public class RtlSdrStreamer : IDisposable
         if (_waveOut != null) { _waveOut.Stop(); _waveOut.Dispose(); _waveOut = null; }
         if (_isWhisperInitialized) 
         { 
-            _whisperProcessor?.Dispose(); 
+            // DisposeAsync waits for a decode in progress, which Dispose would throw on.
+            _whisperProcessor?.DisposeAsync().AsTask().Wait();
             _whisperFactory?.Dispose(); 
             _isWhisperInitialized = false; 
         }
-        // Runs on both the stream thread and Dispose, so it may execute twice; _dev is zeroed
+        // Runs on the stream thread and then on Dispose, so it may execute twice; _dev is zeroed
         // after closing.
         SdrHardwareEngine.CloseDeviceRaw(_dev);
         _dev = IntPtr.Zero;
@@ -362,9 +376,9 @@ public class RtlSdrStreamer : IDisposable
 
     public void Dispose()
     {
-        // Stop only signals the stream; Cleanup here can run while the read thread is still
-        // finishing.
+        // Stop only signals the stream, so the read thread is awaited before Cleanup runs here.
         Stop();
+        _readThread?.Join();
         Cleanup();
     }
 }
