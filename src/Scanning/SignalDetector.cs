@@ -122,8 +122,8 @@ public sealed class SignalDetector
     }
 
     /// <summary>
-    /// Classifies magnitude variance into fixed bandwidth buckets; the thresholds assume small
-    /// magnitudes, and adapter samples span about ±127.5 so they usually land in the last bucket.
+    /// Classifies magnitude variance into fixed bandwidth buckets; magnitudes are scaled from the
+    /// adapter's ±127.5 sample range to ±1, the range the thresholds are set for.
     /// </summary>
     private int EstimateBandwidth(IQWindow window, int sampleRate)
     {
@@ -136,7 +136,7 @@ public sealed class SignalDetector
 
         for (int i = 0; i < n; i++)
         {
-            double mag = Math.Sqrt((window.I[i] * window.I[i]) + (window.Q[i] * window.Q[i]));
+            double mag = Math.Sqrt((window.I[i] * window.I[i]) + (window.Q[i] * window.Q[i])) / 127.5;
             meanMagnitude += mag;
             meanMagSq += mag * mag;
         }
