@@ -103,14 +103,14 @@ public sealed class SignalDetector
     private static double ComputeConfidence(double snrDb, double thresholdDb, int bandwidthHz)
     {
         // Margin in dB by which the SNR clears the threshold; negative means below threshold.
-        double relU = snrDb - thresholdDb;
+        double marginDb = snrDb - thresholdDb;
         
         // Baseline confidence depending on how far above threshold the SNR is
         double baseConfidence;
-        if (relU < 0) baseConfidence = 0.05;
-        else if (relU < 2.0) baseConfidence = 0.25;
-        else if (relU < 5.0) baseConfidence = 0.50;
-        else if (relU < 10.0) baseConfidence = 0.75;
+        if (marginDb < 0) baseConfidence = 0.05;
+        else if (marginDb < 2.0) baseConfidence = 0.25;
+        else if (marginDb < 5.0) baseConfidence = 0.50;
+        else if (marginDb < 10.0) baseConfidence = 0.75;
         else baseConfidence = 0.90;
 
         // Lower confidence when no bandwidth could be estimated
