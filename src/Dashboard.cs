@@ -109,7 +109,7 @@ namespace Dravevel.Radio.Agent
 
             try
             {
-                AppendLog($"Querying Google Maps Geocoding API...", Color.Cyan);
+                AppendLog("Querying Google Maps Geocoding API...", Color.Cyan);
                 string apiKey = Environment.GetEnvironmentVariable("GOOGLE_MAPS_API_KEY") ?? "YOUR_GOOGLE_MAPS_API_KEY";
                 string geocodingUrl = Environment.GetEnvironmentVariable("GEOCODING_API_URL") ?? "https://maps.googleapis.com/maps/api/geocode/json";
                 // Escaping keeps spaces, commas and '#' in an address from breaking the query

@@ -70,7 +70,7 @@ namespace Dravevel.Radio.Agent
 
         #endregion
 
-        #region Surgical Hardware Methods
+        #region Hardware Methods
 
         public static List<RtlSdrDongle> EnumerateLocalDevices()
         {
@@ -121,7 +121,7 @@ namespace Dravevel.Radio.Agent
         public static bool TestConfiguration(RtlSdrDongle dongle, out string message)
         {
             IntPtr hDevice = IntPtr.Zero;
-            int status = rtlsdr_open(out hDevice, (uint)dongle.Index);
+            int status = rtlsdr_open(out hDevice, dongle.Index);
 
             if (status != 0)
             {
@@ -133,8 +133,8 @@ namespace Dravevel.Radio.Agent
             {
                 // Return codes of these setters are ignored. Only an exception or a failed open
                 // counts as a failed test.
-                rtlsdr_set_center_freq(hDevice, (uint)100000000);
-                rtlsdr_set_sample_rate(hDevice, (uint)2048000);
+                rtlsdr_set_center_freq(hDevice, 100000000);
+                rtlsdr_set_sample_rate(hDevice, 2048000);
                 rtlsdr_set_freq_correction(hDevice, 0);
                 // A value of 1 turns the receiver's AGC on, so the probe leaves gain selection to
                 // the hardware.
