@@ -1,11 +1,8 @@
 using System.Runtime.InteropServices;
-using Dravevel.Radio.Agent.AudioPipeline;
 using NAudio.Wave;
 using System.IO;
 using Whisper.net;
 using Whisper.net.Ggml;
-using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Extensions.Configuration;
 using System.Net.Http;
 
 namespace Dravevel.Radio.Agent.AudioPipeline;
@@ -26,13 +23,10 @@ public class RtlSdrStreamer : IDisposable
     /// </summary>
     private SdrHardwareEngine.rtlsdr_read_async_cb_t _callbackDelegate;
 
-    private FmDemodulator _demodulator = new FmDemodulator();
+    private FmDemodulator _fmDemodulator = new FmDemodulator();
     private AmDemodulator _amDemodulator = new AmDemodulator();
     private BufferedWaveProvider? _waveProvider;
     private WaveOutEvent? _waveOut;
-    /// <summary>
-    /// Example: 8192-byte chunks hold 2048 float samples, 128 ms at 16 kHz.
-    /// </summary>
     private float[] _audioBuffer = new float[32000];
 
     private uint _inputSampleRate = 2048000;
@@ -45,7 +39,7 @@ public class RtlSdrStreamer : IDisposable
     /// <summary>
     /// Example: 8192-byte chunks hold 2048 float samples, 128 ms at 16 kHz.
     /// </summary>
-    private const int ChunkSizeBytes = 8192; // Send roughly 256ms audio chunks
+    private const int ChunkSizeBytes = 8192;
     
     public event Action<string>? OnError;
     public event Action? OnStreamStopped;
@@ -186,7 +180,7 @@ public class RtlSdrStreamer : IDisposable
         _currentRecordingPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"recording_{DateTime.UtcNow.Ticks}.wav");
         
         // Use IEEE float 32-bit to guarantee matching _audioBuffer
-        var format = WaveFormat.CreateIeeeFloatWaveFormat(16000, 1);
+        var format = WaveFormat.CreateIeeeFloatWaveFormat((int)_outputSampleRate, 1);
         _waveWriter = new WaveFileWriter(_currentRecordingPath, format);
         Console.WriteLine("[Archiver] Writing baseband to " + _currentRecordingPath);
     }
@@ -273,7 +267,7 @@ public class RtlSdrStreamer : IDisposable
                     }
                     else
                     {
-                        audioSample = _demodulator.DemodulateFm(rawI, rawQ);
+                        audioSample = _fmDemodulator.DemodulateFm(rawI, rawQ);
                     }
                     
                     // Volume 100 gives a gain of 5 before clipping to ±1.
@@ -316,7 +310,7 @@ public class RtlSdrStreamer : IDisposable
         }
         
         // Every 10 Seconds, flush buffer to Whisper in background thread
-        if (_isWhisperInitialized && _aiAudioBuffer.Count > 16000 * 5)
+        if (_isWhisperInitialized && _aiAudioBuffer.Count > _outputSampleRate * 5)
         {
             var elapsed = DateTime.UtcNow - _lastProcessTime;
             if (elapsed.TotalSeconds > 10)
@@ -328,10 +322,10 @@ public class RtlSdrStreamer : IDisposable
                 
                 _ = Task.Run(() => DecodeSpeechAsync(localSttBuffer));
             }
-            else if (_aiAudioBuffer.Count > 16000 * MaxWhisperBufferSeconds) 
+            else if (_aiAudioBuffer.Count > _outputSampleRate * MaxWhisperBufferSeconds) 
             {
                 // Hard cap to prevent memory runaway
-                _aiAudioBuffer.RemoveRange(0, _aiAudioBuffer.Count - (16000 * MaxWhisperBufferSeconds));
+                _aiAudioBuffer.RemoveRange(0, _aiAudioBuffer.Count - (int)(_outputSampleRate * MaxWhisperBufferSeconds));
             }
         }
     }
