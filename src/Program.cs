@@ -44,7 +44,7 @@ namespace Dravevel.Radio.Agent
                 }
 
                 var dongle = dongles.FirstOrDefault() ?? new RtlSdrDongle();
-                dongle.TestFreqHz = settings.GetValue("Radio:FrequencyHz", dongle.TestFreqHz);
+                dongle.FrequencyHz = settings.GetValue("Radio:FrequencyHz", dongle.FrequencyHz);
                 dongle.Modulation = settings.GetValue("Radio:Modulation", dongle.Modulation)!;
                 dongle.Squelch = settings.GetValue("Radio:Squelch", dongle.Squelch);
                 dongle.Volume = settings.GetValue("Radio:Volume", dongle.Volume);
@@ -54,8 +54,8 @@ namespace Dravevel.Radio.Agent
                 BindCommands(connection, dashboard, streamer, scanner);
 
                 streamer.Start(dongle);
-                streamer.SetFrequency(dongle.TestFreqHz);
-                Log(dashboard, $"Listening on {dongle.TestFreqHz} Hz ({dongle.Modulation}).", Color.Cyan);
+                streamer.SetFrequency(dongle.FrequencyHz);
+                Log(dashboard, $"Listening on {dongle.FrequencyHz} Hz ({dongle.Modulation}).", Color.Cyan);
                 await ConnectAsync(connection, hub, dashboard, dongle.Serial);
             };
 

@@ -13,7 +13,7 @@ namespace Dravevel.Radio.Agent
         public string Serial { get; set; } = string.Empty;
         public string? ErrorStatus { get; set; }
 
-        public uint TestFreqHz { get; set; } = 100000000;
+        public uint FrequencyHz { get; set; } = 100000000;
         // |I|+|Q| meter, 0 to 100.
         public int SignalStrength { get; set; }
         // Samples whose |I|+|Q| is below this are played as silence.

@@ -203,7 +203,7 @@ public class RtlSdrStreamer : IDisposable
         if (_dev != IntPtr.Zero) {
             SdrHardwareEngine.SetFrequencyRaw(_dev, freqHz);
             // Mirrors the new frequency into the shared config that other code reads.
-            _configRef!.TestFreqHz = freqHz;
+            _configRef!.FrequencyHz = freqHz;
         }
     }
 
